@@ -1,0 +1,6 @@
+CREATE TABLE IF NOT EXISTS alarmlog
+(
+    lalm   text      NOT NULL,
+    date   timestamp NOT NULL,
+    action text      NOT NULL
+);
