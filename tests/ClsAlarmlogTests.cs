@@ -27,29 +27,17 @@ namespace ASM970.Lib.Tests
                 + "</AlarmInfo>"
         };
 
+        //Rows of the search (10:00 to 11:00), one after it and one without an <Alarm>.
         public ClsAlarmlogTests()
-        {
-            Execute("DELETE FROM alarmlog WHERE lalm LIKE '900_'");
-            Insert("9001", T0, "ON");
-            Insert("9002", T0.AddSeconds(2), "OFF");
-            Insert("9003", T0.AddSeconds(1), "ON");
-            Insert("9001", T0.AddHours(2), "OFF");     //after the end of the search
-            Insert("9004", T0, "ON");                  //no <Alarm> for it
-        }
-
-        private static void Execute(string sql)
         {
             using (NpgsqlConnection conn = new NpgsqlConnection(DB))
             {
                 conn.Open();
-                using (NpgsqlCommand cmd = new NpgsqlCommand(sql, conn))
+                using (NpgsqlCommand cmd = new NpgsqlCommand("DELETE FROM alarmlog WHERE lalm LIKE '900_';"
+                    + "INSERT INTO alarmlog VALUES ('9001', '2001-02-03 10:00:00', 'ON'), ('9002', '2001-02-03 10:00:02', 'OFF'),"
+                    + " ('9003', '2001-02-03 10:00:01', 'ON'), ('9001', '2001-02-03 12:00:00', 'OFF'), ('9004', '2001-02-03 10:00:00', 'ON')", conn))
                     cmd.ExecuteNonQuery();
             }
-        }
-
-        private static void Insert(string lalm, DateTime date, string action)
-        {
-            Execute("INSERT INTO alarmlog VALUES ('" + lalm + "', '" + date.ToString("yyyy-MM-dd HH:mm:ss") + "', '" + action + "')");
         }
 
         private static ArrayList Ids()
