@@ -5,7 +5,12 @@ set -e
 cd "$(dirname "$0")"
 
 command -v pg_ctlcluster >/dev/null || { apt-get update && apt-get install -y postgresql; }
-pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
+# The cluster may still be starting or stopping: wait until it answers, starting it when it is down.
+for try in $(seq 30); do
+    pg_isready -q && break
+    pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start || true
+    sleep 1
+done
 
 as_postgres() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -tA "$@"; }
 [ "$(as_postgres -c "SELECT 1 FROM pg_roles WHERE rolname = 'TLProcess'")" = 1 ] ||
